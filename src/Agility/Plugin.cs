@@ -143,7 +143,7 @@ namespace Agility
         {
             // Writes the current values to the file before the patches are removed.
             Config.Save();
-            _harmony.UnpatchSelf();            
+            _harmony.UnpatchAll(modGUID);
         }
 
     }

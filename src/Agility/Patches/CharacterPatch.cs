@@ -22,7 +22,7 @@ namespace Agility.Patches
             // Only a Player attacker holding a current weapon can go on; any other hit returns
             // before Agility is raised.
             if (hit.GetAttacker() is not Player player || player.GetCurrentWeapon() == null ||
-                !IsMeleeAttack(player) || !IsUnArmed(player)) return;
+                (!IsMeleeAttack(player) && !IsUnArmed(player))) return;
             player.RaiseSkill(Skill.fromName("Agility"), 0.15f);
         }
 
