@@ -115,19 +115,18 @@ namespace BepInEx.Configuration
             : Convert.ChangeType(value, valueType, CultureInfo.InvariantCulture);
     }
 
-    public abstract class ConfigEntryBase(ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
+    public abstract class ConfigEntryBase(ConfigDefinition definition, Type settingType, ConfigDescription description)
     {
         public ConfigDefinition Definition { get; } = definition;
         public ConfigDescription Description { get; } = description ?? new ConfigDescription("");
         public Type SettingType { get; } = settingType;
-        public object DefaultValue { get; } = defaultValue;
         public abstract object BoxedValue { get; set; }
         public string GetSerializedValue() => TomlTypeConverter.ConvertToString(BoxedValue, SettingType);
         public void SetSerializedValue(string value) => BoxedValue = TomlTypeConverter.ConvertToValue(value, SettingType);
     }
 
     public sealed class ConfigEntry<T>(ConfigDefinition definition, T defaultValue, ConfigDescription description)
-        : ConfigEntryBase(definition, typeof(T), defaultValue, description)
+        : ConfigEntryBase(definition, typeof(T), description)
     {
         private T value = defaultValue;
         public event EventHandler SettingChanged;

@@ -169,7 +169,7 @@ public class Hud
 
 public class MessageHud
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { TopLeft = 1 }
 
     public static MessageHud instance { get; } = new();
     public (string text, Sprite icon) m_lastMessage;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace Tests;
@@ -41,6 +42,7 @@ public class PluginTests
             Console.SetOut(console);
             File.WriteAllText(Game.ConfigFile, original);
             Assert.True(Game.WaitFor(() => agility.SkillGainFactor == 1f && agility.SkillLoss == 0));
+            Thread.Sleep(300); // lets the watcher's last events for that write pass before the next test
         }
     }
 }
