@@ -2,13 +2,14 @@
 // runs the game's frames until a line "quit" or the end of input. Arguments: none to play alone,
 // "server PORT" to host on this machine, "connect HOST:PORT" to join.
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using BepInEx;
 using BepInEx.Bootstrap;
 
-BaseUnityPlugin[] plugins = Chainloader.LoadPlugins(Assembly.Load("Agility")).ToArray();
+List<BaseUnityPlugin> plugins = Chainloader.LoadPlugins(Assembly.Load("Agility"));
 if (args is ["server", var port]) new ZNet(true).Listen(int.Parse(port));
 else if (args is ["connect", var address]) new ZNet(false).Connect(address.Split(':')[0], int.Parse(address.Split(':')[1]));
 

@@ -33,9 +33,10 @@ public class Skill
     public Skill(string englishName, string iconFile)
     {
         Skills.SkillType type = fromName(englishName);
-        Localization.instance.AddWord("skill_" + (int)type, englishName);
-        Description = new LocalizeKey("skill_" + (int)type + "_description");
-        skillDef = new Skills.SkillDef { m_skill = type, m_icon = loadSprite(iconFile), m_description = "$skill_" + (int)type + "_description" };
+        string key = "skill_" + (int)type;
+        Localization.instance.AddWord(key, englishName);
+        Description = new LocalizeKey(key + "_description");
+        skillDef = new Skills.SkillDef { m_skill = type, m_icon = loadSprite(iconFile), m_description = "$" + key + "_description" };
         skills[type] = this;
     }
 
