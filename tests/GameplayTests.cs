@@ -74,6 +74,16 @@ public class GameplayTests
         player.m_body.velocity = Vector3.zero;
         player.Jump();
         Assert.Equal(0f, player.m_body.velocity.y);
+
+        // Another character jumps on its own Agility (0, so the 0.1 fallback), with or without a local player.
+        foreach (Player local in new[] { null, player })
+        {
+            Player other = new();
+            other.Awake();
+            Player.m_localPlayer = local;
+            other.Jump();
+            Assert.Equal(other.m_jumpForce * 1.14f, other.m_body.velocity.y, 4);
+        }
     }
 
     [Fact]

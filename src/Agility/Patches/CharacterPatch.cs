@@ -80,8 +80,8 @@ namespace Agility.Patches
             // The jump direction averages the ground normal and straight up, so a slope tilts the
             // jump.
             Vector3 vector = (__instance.m_lastGroundNormal + Vector3.up).normalized;
-            // The factor is read from the local player for every character, not from __instance.
-            float skillFactor = Player.m_localPlayer.GetSkillFactor("Agility");
+            // The factor is read from the jumping character itself; one with no Agility gets the fallback.
+            float skillFactor = __instance.GetSkillFactor("Agility");
             // Jump factor 0.5, config 1 and Agility 0.2 give num2 = 1 + 0.2 + 0.2 = 1.4. At
             // Agility 0 the 0.1 fallback is used: 1 + 0.2 + 0.1 = 1.3.
             float num2 = 1f + num * 0.4f + Plugin._jumpForceFactor.Value * ((skillFactor <= 0f) ? 0.1f : skillFactor);
