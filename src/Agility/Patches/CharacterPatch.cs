@@ -32,7 +32,7 @@ namespace Agility.Patches
         /// </summary>
         [HarmonyPatch(typeof(Character), nameof(Character.Jump))]
         [HarmonyPrefix]
-        public static bool Jump_Postfix(Character __instance, bool force = false)
+        public static bool Jump_Prefix(Character __instance, bool force = false)
         {
             // Any of these states blocks the jump, and returning false skips the original method
             // too.
