@@ -43,9 +43,9 @@ namespace Agility.Patches
                 return false;
             }
 
-            // flag marks a tired jump. It still happens, but it is scaled by
+            // A tired jump still happens, but it is scaled by
             // m_jumpForceTiredFactor and the Jump skill is not raised.
-            bool flag = false;
+            bool tired = false;
             if (!__instance.HaveStamina(__instance.m_jumpStaminaUsage))
             {
                 if (__instance.IsPlayer())
@@ -53,7 +53,7 @@ namespace Agility.Patches
                     Hud.instance.StaminaBarEmptyFlash();
                 }
 
-                flag = true;
+                tired = true;
             }
 
             // Status effects can bring speed to zero or below, which also counts as tired.
@@ -61,15 +61,15 @@ namespace Agility.Patches
             __instance.m_seman.ApplyStatusEffectSpeedMods(ref speed);
             if (speed <= 0f)
             {
-                flag = true;
+                tired = true;
             }
 
-            float num = 0f;
+            float jumpSkillFactor = 0f;
             Skills skills = __instance.GetSkills();
             if (skills != null)
             {
-                num = skills.GetSkillFactor(Skills.SkillType.Jump);
-                if (!flag)
+                jumpSkillFactor = skills.GetSkillFactor(Skills.SkillType.Jump);
+                if (!tired)
                 {
                     __instance.RaiseSkill(Skills.SkillType.Jump);
                 }
@@ -79,31 +79,31 @@ namespace Agility.Patches
             Mathf.Acos(Mathf.Clamp01(__instance.m_lastGroundNormal.y));
             // The jump direction averages the ground normal and straight up, so a slope tilts the
             // jump.
-            Vector3 vector = (__instance.m_lastGroundNormal + Vector3.up).normalized;
+            Vector3 jumpDirection = (__instance.m_lastGroundNormal + Vector3.up).normalized;
             // The factor is read from the jumping character itself; one with no Agility gets the fallback.
-            float skillFactor = __instance.GetSkillFactor("Agility");
-            // Jump factor 0.5, config 1 and Agility 0.2 give num2 = 1 + 0.2 + 0.2 = 1.4. At
+            float agilityFactor = __instance.GetSkillFactor("Agility");
+            // Jump factor 0.5, config 1 and Agility 0.2 give jumpFactor = 1 + 0.2 + 0.2 = 1.4. At
             // Agility 0 the 0.1 fallback is used: 1 + 0.2 + 0.1 = 1.3.
-            float num2 = 1f + num * 0.4f + Plugin._jumpForceFactor.Value * ((skillFactor <= 0f) ? 0.1f : skillFactor);
-            float num3 = __instance.m_jumpForce * num2;
+            float jumpFactor = 1f + jumpSkillFactor * 0.4f + Plugin._jumpForceFactor.Value * ((agilityFactor <= 0f) ? 0.1f : agilityFactor);
+            float jumpForce = __instance.m_jumpForce * jumpFactor;
             // Only the shortfall along the jump direction is added, so speed already in that
-            // direction is not stacked. With num3 8 and num4 3, 5 is added.
-            float num4 = Vector3.Dot(vector, velocity);
-            if (num4 < num3)
+            // direction is not stacked. With jumpForce 8 and speedAlongJump 3, 5 is added.
+            float speedAlongJump = Vector3.Dot(jumpDirection, velocity);
+            if (speedAlongJump < jumpForce)
             {
-                velocity += vector * (num3 - num4);
+                velocity += jumpDirection * (jumpForce - speedAlongJump);
             }
 
             if (__instance.IsPlayer())
             {
-                velocity += __instance.m_moveDir * __instance.m_jumpForceForward * num2;
+                velocity += __instance.m_moveDir * __instance.m_jumpForceForward * jumpFactor;
             }
             else
             {
-                velocity += __instance.transform.forward * __instance.m_jumpForceForward * num2;
+                velocity += __instance.transform.forward * __instance.m_jumpForceForward * jumpFactor;
             }
 
-            if (flag)
+            if (tired)
             {
                 velocity *= __instance.m_jumpForceTiredFactor;
             }
