@@ -66,7 +66,6 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        public static float Acos(float f) => MathF.Acos(f);
         public static float Clamp01(float value) => Math.Clamp(value, 0f, 1f);
     }
 

@@ -76,7 +76,6 @@ namespace Agility.Patches
             }
 
             Vector3 velocity = __instance.m_body.velocity;
-            Mathf.Acos(Mathf.Clamp01(__instance.m_lastGroundNormal.y));
             // The jump direction averages the ground normal and straight up, so a slope tilts the
             // jump.
             Vector3 jumpDirection = (__instance.m_lastGroundNormal + Vector3.up).normalized;
