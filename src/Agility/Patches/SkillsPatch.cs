@@ -1,4 +1,3 @@
-using System;
 using Agility.Utils;
 using HarmonyLib;
 using JetBrains.Annotations;
@@ -13,8 +12,8 @@ public class SkillsPatch
     {
         // Runs after every skill raise, but shows text only when the display toggle is on.
         if (Plugin._displayExpGain.Value != Toggle.On) return;
-        // Agility is looked up under the absolute stable hash of its name.
-        __instance.m_player.GetSkills().m_skillData.TryGetValue((Skills.SkillType)Math.Abs("Agility".GetStableHashCode()), out Skills.Skill skill);
+        // Agility is looked up under the skill type its name gives.
+        __instance.m_player.GetSkills().m_skillData.TryGetValue(Skill.fromName("Agility"), out Skills.Skill skill);
         if (skillType != skill?.m_info.m_skill) return;
         try
         {
