@@ -64,9 +64,9 @@ namespace Agility
         private void ConfigWatcher()
         {
             FileSystemWatcher fileSystemWatcher = new(BepInEx.Paths.ConfigPath, configFileName);
-            fileSystemWatcher.Changed += new FileSystemEventHandler(OnConfigChanged);
-            fileSystemWatcher.Created += new FileSystemEventHandler(OnConfigChanged);
-            fileSystemWatcher.Renamed += new RenamedEventHandler(OnConfigChanged);
+            fileSystemWatcher.Changed += OnConfigChanged;
+            fileSystemWatcher.Created += OnConfigChanged;
+            fileSystemWatcher.Renamed += OnConfigChanged;
             fileSystemWatcher.IncludeSubdirectories = true;
             // Raises the watcher events on the Unity main thread, so Config.Reload and the
             // SettingChanged handlers it triggers do not run on a thread-pool thread.
@@ -131,10 +131,9 @@ namespace Agility
             _expLoss.SettingChanged += (_, _) => _agility.SkillLoss = _expLoss.Value;
             _agility.SkillLoss = _expLoss.Value;
 
-            Assembly assembly = Assembly.GetExecutingAssembly();
             // Patches every Harmony class in this assembly; the static factor entries they read
             // are all bound above, before this call.
-            _harmony.PatchAll(assembly);
+            _harmony.PatchAll(Assembly.GetExecutingAssembly());
 
             ConfigWatcher();
         }
